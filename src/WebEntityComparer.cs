@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace Zalvalin.Frame
+{
+  public class WebEntityComparer : EqualityComparer<WebEntity>
+  {
+    public override bool Equals(WebEntity x, WebEntity y)
+    {
+      return x.VItemId == y.VItemId && x.EntityName == y.EntityName;
+    }
+
+    /// <summary>
+    /// Hash is the item id alone and throws when VItemId is null.
+    /// </summary>
+    public override int GetHashCode(WebEntity obj) { return (int)obj.VItemId.Value; }
+  }
+}
