@@ -4,7 +4,6 @@ using System.Text;
 using Zalvalin.Basics;
 using System.IO;
 using System.ServiceModel;
-using Zalvalin.Frame.EntityService;
 
 namespace Zalvalin.Frame
 {

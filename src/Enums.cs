@@ -38,4 +38,9 @@ namespace Zalvalin.Frame
     /// </summary>
     Auto = 8
   }
+
+  public enum SearchType
+  {
+    None
+  }
 }

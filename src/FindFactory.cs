@@ -559,9 +559,6 @@ namespace Zalvalin.Frame
         }
     }
 
-    public class FindResultList : List<FindResult>
-    {
-    }
     [DataContract]
 
     public class FindCondition : WebEntity

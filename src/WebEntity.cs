@@ -6,7 +6,6 @@ using Zalvalin.Basics;
 using System.Runtime.Serialization;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Zalvalin.Frame.Data;
 using System.Data;
 #if !STANDALONE
 using System.Web.Script.Serialization;
