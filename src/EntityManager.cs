@@ -97,7 +97,7 @@ namespace Zalvalin.Frame
 
         /// <summary>
         /// All classes are saved in one transaction. Entries are removed as each class is done, so
-        /// an exception leaves the unsaved classes recorded. The count returned is always 0.
+        /// an exception leaves the unsaved classes recorded.
         /// </summary>
         public int SaveAll()
         {
@@ -114,6 +114,7 @@ namespace Zalvalin.Frame
                     {
                         EntityModification modification = entityList[i];
                         factory.SaveEntity(dbThread, modification.Entity);
+                        result++;
                     }
                     ModifiedEntities.RemoveAt(0);
                 }

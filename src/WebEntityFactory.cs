@@ -1166,6 +1166,7 @@ namespace Zalvalin.Frame
 					Cache.Remove( (long) args[0] );
 					return null;
 				}
+				return item;
 			}
 			return null;
 		}
