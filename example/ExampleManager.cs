@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalvalin.Basics;
 using Zalvalin.Frame;
 
 namespace Example
@@ -13,6 +12,8 @@ namespace Example
     public class ExampleManager : EntityManager
     {
         public CustomerFactory CustomerFactory;
+        public AppUserFactory AppUserFactory;
+        private FindFactory findFactory;
 
         private static readonly Dictionary<string, string> German = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -26,6 +27,21 @@ namespace Example
         {
             CustomerFactory = new CustomerFactory(this);
             Factories.Add(CustomerFactory, typeof(Customer));
+            AppUserFactory = new AppUserFactory(this);
+            Factories.Add(AppUserFactory, typeof(AppUser));
+        }
+
+        public override FindFactory FindFactory
+        {
+            get
+            {
+                if (findFactory == null)
+                {
+                    findFactory = new ExampleFindFactory(this);
+                    Factories.Add(findFactory, typeof(Find));
+                }
+                return findFactory;
+            }
         }
 
         /// <summary>
@@ -34,14 +50,8 @@ namespace Example
         public override bool AuthenticateUser(AccessLevel accessLevel)
         {
             if (string.IsNullOrEmpty(LoginName)) return false;
-            using (DbConnector conn = new DbConnector(TransactionLevel.None))
-            using (SqlCursor cursor = conn.CreateCursor("SELECT Level FROM AppUser WHERE LoginName = @LoginName AND Password = @Password"))
-            {
-                cursor.AddWithValue("@LoginName", LoginName);
-                cursor.AddWithValue("@Password", LoginPassword ?? "");
-                object level = cursor.ExecuteScalar();
-                return level != null && Convert.ToInt32(level) <= (int)accessLevel;
-            }
+            AppUser user = AppUserFactory.GetItemByPairs(null, "LoginName", LoginName, "Password", LoginPassword ?? "");
+            return user != null && user.Level <= (int)accessLevel;
         }
 
         public override string Translate(string text, string category = null, string nameSpace = null)

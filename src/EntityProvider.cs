@@ -129,7 +129,8 @@ namespace Zalvalin.Frame
                             value = TypeUtil.GetValue(item, field.Name);
                             if (field.SelectionValues != null)
                             {
-                                string found = Convert.ToString(value);
+                                // Enum members are offered as their numbers, so they are matched as numbers.
+                            string found = Convert.ToString(value is Enum ? Convert.ToInt32(value) : value);
                                 foreach (SelectionValue sel in field.SelectionValues)
                                 {
                                     // A match on an IVisualItem id keeps scanning, so a later

@@ -170,10 +170,10 @@ public class FindResult
         Column column = table.Columns.Find(x => Zeichen.Eq(x.Name, _Fieldname));
         if (column == null) continue;
         string paramName = GetParamName(table.Name, column.Name, ref prmNum);
-        if ((ret.Parameters == null || ret.Parameters.Length == 0) && Zeichen.IndexOf(cl.LeftOperand, "WHERE") == -1 && !Zeichen.StartsWith(ret.Clause, "WHERE", StartsWithMode.IgnoreCase))
+        if ((ret.Parameters == null || ret.Parameters.Length == 0) && Zeichen.IndexOf(cl.LeftOperand, "WHERE") == -1 && !Zeichen.StartsWith(ret.Clause?.TrimStart(), "WHERE", StartsWithMode.IgnoreCase))
         {
           cl.LeftOperand = cl.LeftOperand.Replace("AND", "WHERE").Replace("OR", "WHERE");
-          if (!Zeichen.StartsWith(ret.Clause, "WHERE", StartsWithMode.IgnoreCase) && Zeichen.IndexOf(cl.LeftOperand, "WHERE") == -1) cl.LeftOperand = "WHERE";
+          if (!Zeichen.StartsWith(ret.Clause?.TrimStart(), "WHERE", StartsWithMode.IgnoreCase) && Zeichen.IndexOf(cl.LeftOperand, "WHERE") == -1) cl.LeftOperand = "WHERE";
         }
 
         // IS-Command

@@ -1036,8 +1036,8 @@ namespace Zalvalin.Frame
 			if( item != null ) {
 				foreach (ValuePair vp in item.Values) {
 					Type type = vp.Type;
-					// Here a null value with no declared type throws.
-					if (type == null) type = vp.Value.GetType();
+					// A null value with no declared type gives a string column.
+					if (type == null) type = vp.Value != null ? vp.Value.GetType() : typeof(string);
 					if (!table.Columns.Contains(vp.Key)) {
 						table.Columns.Add(vp.Key, type);
 					}
@@ -1064,9 +1064,8 @@ namespace Zalvalin.Frame
 			{	DataRow row = table.NewRow();
 				foreach (ValuePair vp in item.Values) {
 					Type type = vp.Type;
-					// A null value with no declared type leaves the column type unset, which
-					// DataTable treats as string.
-					if (type == null && vp.Value != null) type = vp.Value.GetType();
+					// A null value with no declared type gives a string column.
+					if (type == null) type = vp.Value != null ? vp.Value.GetType() : typeof(string);
 					if (!table.Columns.Contains(vp.Key)) {
 						table.Columns.Add(vp.Key, type);
 					}
