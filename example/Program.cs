@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.ServiceModel.Description;
+using System.ServiceModel.Web;
+using System.Threading;
 using Zalvalin.Basics;
 using Zalvalin.Frame;
 
@@ -21,13 +24,26 @@ namespace Example
             }
         }
 
-        public static void Main(string[] args)
+        /// <summary>
+        /// Serves the customer service on http://127.0.0.1:port/.
+        /// </summary>
+        public static WebServiceHost Start(int port)
         {
             CreateDatabase();
-            using (ExampleManager manager = new ExampleManager())
+            WebServiceHost host = new WebServiceHost(typeof(CustomerService), new Uri("http://127.0.0.1:" + port + "/"));
+            ServiceEndpoint endpoint = host.AddServiceEndpoint(typeof(ICustomerService), new System.ServiceModel.WebHttpBinding(), "");
+            endpoint.Behaviors.Add(new AuthorizationBehavior(new ExampleAuthorizationManager()));
+            host.Open();
+            return host;
+        }
+
+        public static void Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
+            using (Start(port))
             {
-                foreach (Customer customer in manager.CustomerFactory.GetEntities())
-                    Console.WriteLine(customer.CustomerId + " " + customer.Name);
+                Console.WriteLine("Serving on http://127.0.0.1:" + port + "/ - Ctrl+C stops");
+                Thread.Sleep(Timeout.Infinite);
             }
         }
     }

@@ -1,0 +1,151 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.ServiceModel.Web;
+using System.Text;
+using System.Web;
+using Example;
+using Xunit;
+
+namespace Zalvalin.Frame.Tests
+{
+    /// <summary>
+    /// The example's service on a free loopback port.
+    /// </summary>
+    public class ServiceHostFixture : IDisposable
+    {
+        public readonly WebServiceHost Host;
+        public readonly string BaseUrl;
+
+        public ServiceHostFixture()
+        {
+            TestDatabase.NewManager();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Host = Program.Start(port);
+            BaseUrl = "http://127.0.0.1:" + port + "/";
+        }
+
+        public void Dispose()
+        {
+            Host.Close();
+        }
+    }
+
+    public class ServiceTests : IClassFixture<ServiceHostFixture>
+    {
+        private readonly string baseUrl;
+
+        public ServiceTests(ServiceHostFixture fixture)
+        {
+            baseUrl = fixture.BaseUrl;
+        }
+
+        private static string Base64(string text)
+        {
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+        }
+
+        private HttpResponseMessage Call(string operation, string user, string password, string json = null)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                HttpRequestMessage request = new HttpRequestMessage(json == null ? HttpMethod.Get : HttpMethod.Post, baseUrl + operation);
+                if (user != null) request.Headers.Add("username", Base64(user));
+                if (password != null) request.Headers.Add("password", Base64(password));
+                if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                HttpResponseMessage response = client.SendAsync(request).Result;
+                response.Content.LoadIntoBufferAsync().Wait();
+                return response;
+            }
+        }
+
+        [Fact]
+        public void OperationsRunWithTheRequiredAccessLevel()
+        {
+            HttpResponseMessage posted = Call("PostData", null, null, "{\"Name\":\"Smith\",\"City\":\"Graz\"}");
+            Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+            string id = posted.Content.ReadAsStringAsync().Result;
+            Assert.Contains("\"City\":\"Graz\"", Call("GetData/" + id, null, null).Content.ReadAsStringAsync().Result);
+
+            HttpResponseMessage found = Call("Find", "user", "user-secret", "\"Name = mit\"");
+            Assert.Equal(HttpStatusCode.OK, found.StatusCode);
+            Assert.Contains("\"Name\":\"Smith\"", found.Content.ReadAsStringAsync().Result);
+
+            string query = "{\"SelectCommand\":\"SELECT Name FROM Customer WHERE CustomerId = @id\",\"Parameters\":{\"Items\":[{\"Name\":\"@id\",\"Value\":" + id + "}]}}";
+            Assert.Equal(HttpStatusCode.Unauthorized, Call("ExecuteQuery", "user", "user-secret", query).StatusCode);
+            HttpResponseMessage rows = Call("ExecuteQuery", "admin", "admin-secret", query);
+            Assert.Equal(HttpStatusCode.OK, rows.StatusCode);
+            Assert.Contains("{\"Key\":\"Name\",\"Value\":\"Smith\"}", rows.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void RefusedCallsGet401AndTheHostKeepsServing()
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, Call("Find", "user", "wrong", "\"Smith\"").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Call("Find", null, null, "\"Smith\"").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Call("Login", "user", "wrong").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Call("Login", "", "user-secret").StatusCode);
+            HttpResponseMessage failed = Call("ExecuteQuery", "admin", "admin-secret", "{\"SelectCommand\":\"SELECT * FROM Nowhere\"}");
+            Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+            Assert.Equal("SQLite error no such table: Nowhere", failed.ReasonPhrase);
+
+            HttpResponseMessage login = Call("Login", "user", "user-secret");
+            Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+            Assert.Equal("\"localhost 127.0.0.1 False\"", login.Content.ReadAsStringAsync().Result);
+        }
+
+        private interface IRestricted
+        {
+            [AccessLevel(AccessLevel.Admin)]
+            void Restricted();
+            void Plain();
+        }
+
+        [Fact]
+        public void AccessLevelsComeFromDefaultsAndAttributes()
+        {
+            Type[] services = { typeof(IRestricted) };
+            Assert.Equal(AccessLevel.NoAuth, AccessLevelProvider.GetAccessLevel("login", services));
+            Assert.Equal(AccessLevel.SuperAdmin, AccessLevelProvider.GetAccessLevel("ExecuteQuery", services));
+            Assert.Equal(AccessLevel.Admin, AccessLevelProvider.GetAccessLevel("Restricted", services));
+            Assert.Equal(AccessLevel.User, AccessLevelProvider.GetAccessLevel("Plain", services));
+            Assert.Equal(AccessLevel.Admin, AccessLevelProvider.GetAccessLevel("Restricted", typeof(IRestricted)));
+        }
+
+        [Fact]
+        public void ValidatorRefusesUnknownUsers()
+        {
+            ExampleValidator validator = new ExampleValidator();
+            validator.Validate("admin", "admin-secret");
+            Assert.Equal("User and password are requird", Assert.Throws<HttpException>(() => validator.Validate("", "admin-secret")).Message);
+            Assert.Equal("Unknown user/password combination", Assert.Throws<HttpException>(() => validator.Validate("admin", "wrong")).Message);
+        }
+
+        [Fact]
+        public void HostEntriesDescribeThisMachine()
+        {
+            HostEntry mine = HostEntryManager.GetHostName(true);
+            Assert.Equal(Dns.GetHostName(), mine.HostName);
+            Assert.Same(mine, HostEntryManager.GetHostName());
+            Assert.Equal(mine.AddressList.First(x => x.AddressFamily == AddressFamily.InterNetwork).ToString(), mine.NetworkIP);
+            Assert.True(new HostEntry { AddressList = mine.AddressList }.IsIntranet);
+            Assert.False(new HostEntry { AddressList = new[] { IPAddress.Parse("203.0.113.9") } }.IsIntranet);
+            Assert.Null(new HostEntry().NetworkIP);
+            Assert.Contains("Hostname: " + mine.HostName, mine.ToString());
+        }
+
+        [Fact]
+        public void KnownTypesIncludeTheCallersDataContracts()
+        {
+            Assert.Contains(typeof(Customer), KnownTypeProvider.GetKnownTypes(typeof(ICustomerService).GetMethod("Find")));
+            Assert.Equal(typeof(Customer), KnownTypeProvider.ResolveType("Customer"));
+            Assert.Equal(typeof(FindResult), KnownTypeProvider.ResolveType("FindResult"));
+            Assert.Null(KnownTypeProvider.ResolveType("Nothing"));
+        }
+    }
+}
