@@ -1036,8 +1036,10 @@ namespace Zalvalin.Frame
 			if( item != null ) {
 				foreach (ValuePair vp in item.Values) {
 					Type type = vp.Type;
-					// A null value with no declared type gives a string column.
+					// A null value with no declared type gives a string column; DataTable takes
+					// the type under a Nullable<T>.
 					if (type == null) type = vp.Value != null ? vp.Value.GetType() : typeof(string);
+					type = Nullable.GetUnderlyingType(type) ?? type;
 					if (!table.Columns.Contains(vp.Key)) {
 						table.Columns.Add(vp.Key, type);
 					}
@@ -1064,12 +1066,14 @@ namespace Zalvalin.Frame
 			{	DataRow row = table.NewRow();
 				foreach (ValuePair vp in item.Values) {
 					Type type = vp.Type;
-					// A null value with no declared type gives a string column.
+					// A null value with no declared type gives a string column; DataTable takes
+					// the type under a Nullable<T>.
 					if (type == null) type = vp.Value != null ? vp.Value.GetType() : typeof(string);
+					type = Nullable.GetUnderlyingType(type) ?? type;
 					if (!table.Columns.Contains(vp.Key)) {
 						table.Columns.Add(vp.Key, type);
 					}
-					row[vp.Key] = vp.Value;
+					row[vp.Key] = vp.Value ?? DBNull.Value;
 				}
 				table.Rows.Add(row);
 			}
@@ -1084,7 +1088,7 @@ namespace Zalvalin.Frame
 				if( !table.Columns.Contains(vp.Key) )
 				{	table.Columns.Add(vp.Key);
 				}
-				row[vp.Key] = vp.Value;
+				row[vp.Key] = vp.Value ?? DBNull.Value;
 			}
 			return row;
 		}

@@ -117,6 +117,15 @@ namespace Zalvalin.Frame.Tests
             Assert.Equal(ColumnType.Decimal, table.GetColumn("Amount").ColumnType);
             Assert.Null(table.GetColumn("Missing"));
             Assert.Null(FactoryDbms.GetDbmsTable("NoSuchTable", null));
+
+            FactoryDbms.ResetModel();
+            DatabaseModel standard = new DatabaseModel();
+            standard.Tables.Add(new Table { Name = "Virtual", TABLE_SCHEMA = "main" });
+            FactoryDbms.SetStandardModel(standard);
+            Assert.Equal("Virtual", FactoryDbms.GetDbmsTable("virtual", null).Name);
+            Assert.Null(FactoryDbms.GetDbmsTable("Customer", null));
+            Assert.NotNull(FactoryDbms.GetDbmsTable("Customer", "main", "Main"));
+            FactoryDbms.ResetModel();
         }
     }
 }

@@ -74,20 +74,23 @@ namespace Zalvalin.Frame.Tests
         {
             ExampleManager manager = TestDatabase.NewManager();
             CustomerFactory factory = manager.CustomerFactory;
-            Customer smith = factory.SaveEntity(TestDatabase.NewCustomer(manager, "Smith", "Graz"));
+            Customer smith = factory.GetEntity(null, factory.SaveEntity(TestDatabase.NewCustomer(manager, "Smith", "Graz")).CustomerId);
             smith["Extra"] = null;
 
             DataTable table = factory.ToDataTable(smith);
             Assert.Equal(typeof(string), table.Columns["Extra"].DataType);
+            Assert.Equal(typeof(long), table.Columns["CustomerId"].DataType);
             Assert.Contains("CreationDate", table.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
             Assert.Equal("Graz", factory.ToDataRow(table, smith)["City"]);
             Assert.Equal(11, factory.ToDataTable().Columns.Count);
 
             CustomerList list = factory.GetEntities();
             list[0]["Extra"] = null;
+            list[0].Add("Score", 7, typeof(int?));
             DataTable rows = factory.ToDataTable(list);
             Assert.Equal("Smith", rows.Rows[0]["Name"]);
             Assert.True(rows.Columns.Contains("Extra"));
+            Assert.Equal(typeof(int), rows.Columns["Score"].DataType);
         }
 
         [Fact]
