@@ -3,6 +3,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using System.Text;
 using System.Web;
@@ -22,12 +24,18 @@ namespace Zalvalin.Frame.Tests
         public ServiceHostFixture()
         {
             TestDatabase.NewManager();
+            int port = FreePort();
+            Host = Program.Start(port);
+            BaseUrl = "http://127.0.0.1:" + port + "/";
+        }
+
+        public static int FreePort()
+        {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Host = Program.Start(port);
-            BaseUrl = "http://127.0.0.1:" + port + "/";
+            return port;
         }
 
         public void Dispose()
@@ -97,6 +105,56 @@ namespace Zalvalin.Frame.Tests
             HttpResponseMessage login = Call("Login", "user", "user-secret");
             Assert.Equal(HttpStatusCode.OK, login.StatusCode);
             Assert.Equal("\"localhost 127.0.0.1 False\"", login.Content.ReadAsStringAsync().Result);
+        }
+
+        [ServiceContract]
+        public interface IProbe
+        {
+            [OperationContract, WebGet(UriTemplate = "Probe/{x}")]
+            string Probe(string x);
+        }
+
+        /// <summary>
+        /// Tells what the request's manager holds.
+        /// </summary>
+        public class ProbeService : IProbe
+        {
+            public static OperationContext Context;
+            public static EntityManager Manager;
+
+            public string Probe(string x)
+            {
+                EntityManager manager = Manager = EntityManager.ThreadManager;
+                Context = OperationContext.Current;
+                return string.Join("|", manager.OperationName, manager.LoginName, manager.Locale, manager.AccessToken, manager.WebInfo.Host, manager.WebInfo.RootPath,
+                    OperationContext.Current.IncomingMessageProperties["EntityManager"] == manager);
+            }
+        }
+
+        [Fact]
+        public void EachRequestGetsAManagerFromItsHeaders()
+        {
+            int port = ServiceHostFixture.FreePort();
+            using (WebServiceHost host = new WebServiceHost(typeof(ProbeService), new Uri("http://127.0.0.1:" + port + "/probe/")))
+            {
+                host.AddServiceEndpoint(typeof(IProbe), new WebHttpBinding(), "").Behaviors.Add(new AuthorizationBehavior(new ExampleAuthorizationManager()));
+                host.Open();
+                using (HttpClient client = new HttpClient())
+                {
+                    HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/probe/Probe/1");
+                    request.Headers.Add("username", Base64("user"));
+                    request.Headers.Add("password", Base64("user-secret"));
+                    request.Headers.Add("languagelocale", Base64("de"));
+                    request.Headers.Add("AccessToken", Base64("token-1"));
+                    string answer = client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+                    Assert.Contains("Probe|user|de|token-1|127.0.0.1|/probe/|True", answer);
+                }
+            }
+            // Mono raises no OperationCompleted; raised as the .NET host does, it releases the manager.
+            Assert.Contains(ProbeService.Manager, EntityManagerList.Managers.Values);
+            ((EventHandler)typeof(OperationContext).GetField("OperationCompleted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ProbeService.Context))(ProbeService.Context, EventArgs.Empty);
+            Assert.DoesNotContain(ProbeService.Manager, EntityManagerList.Managers.Values);
+            Assert.Empty(ProbeService.Manager.Factories);
         }
 
         private interface IRestricted
