@@ -130,7 +130,7 @@ namespace Zalvalin.Frame
                             if (field.SelectionValues != null)
                             {
                                 // Enum members are offered as their numbers, so they are matched as numbers.
-                            string found = Convert.ToString(value is Enum ? Convert.ToInt32(value) : value);
+                                string found = Convert.ToString(value is Enum ? Convert.ToInt32(value) : value);
                                 foreach (SelectionValue sel in field.SelectionValues)
                                 {
                                     // A match on an IVisualItem id keeps scanning, so a later

@@ -4,6 +4,9 @@ using System.Text.RegularExpressions;
 
 namespace Zalvalin.Basics
 {
+    /// <summary>
+    /// Both names ignore case: the callers use them alike.
+    /// </summary>
     public enum StartsWithMode
     {
         Ignore,
