@@ -253,7 +253,7 @@ namespace Zalvalin.Frame
 
                 finfield.SelectionValues.Add(Manager.Translate("Field..."), "");
                 finfield.SelectionValues.Add(Manager.Translate("ALL"), "ALL");
-                foreach (EntityField efield in condition.Fields.OrderBy(x => x.Title))
+                foreach (EntityField efield in condition.Fields.OrderBy(x => Manager.Translate(x.Name, entry.EntityName)))
                 {
                     efield.Title = Manager.Translate(efield.Name, entry.EntityName);
                     if (table != null && table.Columns.Exists(x => efield.FieldName.Eq(x.Name)))
@@ -374,7 +374,7 @@ namespace Zalvalin.Frame
                         int pos = Zeichen.IndexOf(clause, "ORDER BY");
                         if (pos >= 0)
                         {
-                            orderby = orderby + ", " + clause.Substring(pos + "ORDER BY".Length);
+                            orderby = (orderby == "" ? "ORDER BY" : orderby + ",") + clause.Substring(pos + "ORDER BY".Length);
                             clause = clause.Substring(0, pos);
                         }
                         pos = Zeichen.IndexOf(clause, "WHERE ");
@@ -459,7 +459,7 @@ namespace Zalvalin.Frame
                     if (pair.Key.Eq("MaxResult") && pair.Value != null)
                         find.Conditions[0].MaxResult = Convert.ToInt32(pair.Value);
                     if (pair.Key.Eq("Cascading") && pair.Value != null)
-                        find.Conditions[0].Cascading = false;
+                        find.Conditions[0].Cascading = Convert.ToBoolean(pair.Value);
                 }
             }
 

@@ -428,7 +428,7 @@ public class FindResult
     {
       Match match = matches[i];
       if (string.IsNullOrWhiteSpace(match.Value)) continue;
-      if (i == 0) ret.Add("WHERE");
+      if (ret.Count == 0) ret.Add("WHERE");
       ret.Add(match.Value.Trim('\'', '"', ' '));
     }
     return ret;

@@ -42,7 +42,7 @@ namespace Zalvalin.Frame
 
                     SqlRowReader reader = cusor.ExecuteReader();
 
-                    result.Count = reader.Count;
+                    result.Count = query.MaxResults > 0 ? Math.Min(reader.Count, query.MaxResults) : reader.Count;
                     if (result.Count > 0)
                     {
                         Array.Resize<QueryRow>(ref result.Rows, result.Count);

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Example;
 using Xunit;
+using Zalvalin.Basics;
 
 namespace Zalvalin.Frame.Tests
 {
@@ -109,6 +111,14 @@ namespace Zalvalin.Frame.Tests
             find.NoMerge = true;
             manager.FindFactory.GetFindResult(find);
             Assert.Equal(new[] { "Jones", "admin" }, find.Results.Select(x => x.Items.Single().VTitle));
+
+            // The merged select needs SQL Server; its ORDER BY comes from the second entity alone here.
+            Find merged = manager.FindFactory.GetFindPool("People");
+            merged.Conditions[0].Conditions = "Name = Jones";
+            merged.Conditions[1].Conditions = "SQL: LoginName = 'admin' ORDER BY LoginName";
+            Assert.ThrowsAny<Exception>(() => manager.FindFactory.GetFindResult(merged));
+            SqlWhereClause where = (SqlWhereClause)typeof(FindResult).GetField("Where2", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(merged.Results[0]);
+            Assert.EndsWith("ORDER BY LoginName", where.Clause.TrimEnd());
         }
     }
 }

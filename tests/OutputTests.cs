@@ -27,6 +27,8 @@ namespace Zalvalin.Frame.Tests
             Assert.Equal(50, result.Columns[1].FieldSize);
             Assert.Equal(2, result.Count);
             Assert.Equal(new object[] { "Jones", "Smith" }, result.Rows.Select(x => x["Name"]));
+            query.MaxResults = 1;
+            Assert.Equal(new object[] { "Jones" }, factory.ExecuteQuery(query).Rows.Select(x => x["Name"]));
 
             DbException error = Assert.ThrowsAny<DbException>(() => factory.ExecuteQuery(new Query { SelectCommand = "SELECT * FROM Nowhere" }));
             Assert.Contains("no such table", error.Message);
