@@ -261,10 +261,8 @@ namespace Zalvalin.Frame
                     return typeof(UInt16);
                 case TypeCode.UInt32:
                     return typeof(UInt32);
-                // UInt64 maps to signed Int64 here, so a value above Int64.MaxValue will not fit
-                // this type.
                 case TypeCode.UInt64:
-                    return typeof(Int64);
+                    return typeof(UInt64);
 
             }
             return typeof(string);

@@ -55,8 +55,9 @@ namespace Zalvalin.Frame
       Add(message);
 
       // Only raises the level, so a later milder message never lowers an earlier, more severe
-      // state.
-      if (ResultState < messageLevel)
+      // state. Info, declared last, ranks between Ok and Warning.
+      int[] severity = { 0, 2, 3, 1 };
+      if (severity[(int)ResultState] < severity[(int)messageLevel])
         ResultState = messageLevel;
     }
 

@@ -288,7 +288,7 @@ namespace Zalvalin.Frame
         public override object Value
         {
             get { return DateValue; }
-            set { }
+            set { DateValue = ConvertValue(value) as DateTime?; }
         }
 
         private DateTime? _DateValue;
@@ -319,7 +319,7 @@ namespace Zalvalin.Frame
         public override object Value
         {
             get { return DecimalValue; }
-            set { }
+            set { DecimalValue = ConvertValue(value) as decimal?; }
         }
 
         private decimal? _DecimalValue;
@@ -350,7 +350,7 @@ namespace Zalvalin.Frame
         public override object Value
         {
             get { return NumberValue; }
-            set { }
+            set { NumberValue = ConvertValue(value) as int?; }
         }
 
         private int? _NumberValue;
@@ -382,7 +382,7 @@ namespace Zalvalin.Frame
         public override object Value
         {
             get { return BoolValue; }
-            set { }
+            set { BoolValue = ConvertValue(value) as bool?; }
         }
 
         private bool? _BoolValue;
@@ -492,7 +492,7 @@ namespace Zalvalin.Frame
             }
             else
             {
-                pair = new DecimalValuePair(key, value);
+                pair = new NumberValuePair(key, value);
                 this.Add(key, pair);
             }
             return pair; 
@@ -516,7 +516,7 @@ namespace Zalvalin.Frame
 
         public new void Remove(string key)
         {
-            ValuePair t = this[key];
+            this.TryGetValue(key, out ValuePair t);
             base.Remove(key);
         }
 

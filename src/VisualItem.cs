@@ -108,7 +108,7 @@ namespace Zalvalin.Frame
                     _Items = new List<IVisualItem>();
                 return _Items;
             }
-            set { }
+            set { _Items = value == null ? null : new List<IVisualItem>(value); }
         }
 
 
@@ -272,11 +272,13 @@ namespace Zalvalin.Frame
             {
                 string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bin");
                 DirectoryInfo info = new DirectoryInfo(folder);
-                FileInfo[] files = info.GetFiles("*.dll", SearchOption.TopDirectoryOnly);
+                FileInfo[] files = info.Exists ? info.GetFiles("*.dll", SearchOption.TopDirectoryOnly) : new FileInfo[0];
                 foreach (FileInfo file in files)
                 {
                     string filePath = file.FullName;
-                    AssemblyName name = System.Reflection.AssemblyName.GetAssemblyName(filePath);
+                    AssemblyName name;
+                    try { name = System.Reflection.AssemblyName.GetAssemblyName(filePath); }
+                    catch (BadImageFormatException) { continue; } // a native DLL holds no types
                     if (!AppDomain.CurrentDomain.GetAssemblies().Any((Assembly assembly) => AssemblyName.ReferenceMatchesDefinition(name, assembly.GetName())))
                     {
                         Assembly.Load(name);

@@ -329,7 +329,7 @@ namespace Zalvalin.Frame
         case SqlDbType.Date: return typeof(DateTime?);
         case SqlDbType.DateTime: return typeof(DateTime?);
         case SqlDbType.DateTime2: return typeof(DateTime?);
-        case SqlDbType.DateTimeOffset: return typeof(DateTime?);
+        case SqlDbType.DateTimeOffset: return typeof(DateTimeOffset?);
         case SqlDbType.Decimal: return typeof(Decimal?);
         case SqlDbType.Float: return typeof(double?);
         case SqlDbType.Image: return typeof(byte[]);
@@ -557,7 +557,7 @@ namespace Zalvalin.Frame
       string linkName = VTitle;
       if (string.IsNullOrEmpty(linkName)) linkName = EntityName;
 
-      string url = string.Format("<a href='?EntityName={0}&EntityId={1}'>{2}</a><br/>", EntityName, VItemId, linkName);
+      string url = string.Format("<a href='?EntityName={0}&EntityId={1}'>{2}</a><br/>", EntityName, VItemId, System.Net.WebUtility.HtmlEncode(linkName));
       return url;
     }
     #endregion Standard-VPropertie

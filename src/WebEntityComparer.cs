@@ -10,8 +10,8 @@ namespace Zalvalin.Frame
     }
 
     /// <summary>
-    /// Hash is the item id alone and throws when VItemId is null.
+    /// Hash is the item id alone; a null VItemId hashes as 0.
     /// </summary>
-    public override int GetHashCode(WebEntity obj) { return (int)obj.VItemId.Value; }
+    public override int GetHashCode(WebEntity obj) { return (int)(obj.VItemId ?? 0); }
   }
 }

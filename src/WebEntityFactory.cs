@@ -343,11 +343,10 @@ namespace Zalvalin.Frame
 							sql = cmd.CommandText;
 							using( cmd )
 							{
-								// With an identity column, the command returns the new key through
-								// ExecuteScalar. numModified is then counted as 1 without checking
-								// how many rows changed.
+								// With an identity column, an insert returns the new key through
+								// ExecuteScalar and counts as 1; an update counts the rows it changed.
 								if( IdentityField != null && !FactoryDbms.BulkMode )
-								{	object value = cmd.ExecuteScalar();
+								{	object value = isNew ? cmd.ExecuteScalar() : cmd.ExecuteNonQuery();
 									if( isNew )
 									{	if( conn.Vendor == Basics.DatabaseVendor.Sqlite )
 										{	using( System.Data.Common.DbCommand x = conn.CreateCommand("SELECT last_insert_rowid()") )
@@ -374,7 +373,7 @@ namespace Zalvalin.Frame
 											default: 					throw new Exception("Unsupported identity type: " + IdentityField.ColumnType.ToString() );
 										}
 									}
-									numModified++;
+									numModified += isNew ? 1 : (int) value;
 								}
 								else
 								{	numModified = cmd.ExecuteNonQuery();
@@ -725,8 +724,8 @@ namespace Zalvalin.Frame
 				// is at most 29 characters. The prefix is always kept.
 				for(; s.Length > 29; i++ ) {
 					s = prefix + 
-						(tName.Length > i ? tName.Substring(i) : tName.Substring(tName.Length - 1)) + "_" + 
-						(cName.Length > i ? cName.Substring(i) : cName.Substring(cName.Length - 1));
+						(tName.Length > i ? tName.Substring(i) : tName.Substring(tName.Length - 1)) + (cName == "" ? "" : "_" + 
+						(cName.Length > i ? cName.Substring(i) : cName.Substring(cName.Length - 1)));
 				}
 				// After shortening, the character right after the one-character prefix can be an
 				// underscore. Strip it repeatedly so the name never starts with '_' after the

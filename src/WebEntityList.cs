@@ -116,7 +116,7 @@ namespace Zalvalin.Frame
           ItemAdded(this, e);
         }
       }
-      return Items.Count - 1;
+      return atPosition;
     }
 
     /// <summary>

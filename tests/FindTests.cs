@@ -76,6 +76,16 @@ namespace Zalvalin.Frame.Tests
             Assert.Equal(new[] { "Smith" }, Find(manager, null, "Birthday;<", "/Date(946684800000)/"));
             Assert.Single(Find(manager, "smith", "MaxResult", 1));
 
+            Find assigned = manager.FindFactory.GetFindPool("Customer");
+            ValuePairSortedList pairs = assigned.Conditions[0].ValuePairs;
+            pairs.Assign("Amount;>=", 100m);
+            pairs.Assign("Amount;>=", 10m);
+            pairs.Assign("Birthday;<", new DateTime(1980, 1, 1));
+            pairs.Assign("Birthday;<", new DateTime(2000, 1, 1));
+            Assert.Equal(DataTypes.Number, pairs.Assign("Visits;<", 5).DataType);
+            manager.FindFactory.GetFindResult(assigned);
+            Assert.Equal(new[] { "Smith" }, assigned.Results.Single().Items.Select(x => ((Customer)x).Name));
+
             Find find = manager.FindFactory.GetFindPool("Customer");
             find.Conditions[0].Conditions = "Smith";
             find.Conditions[0].Add("Cascading", false);

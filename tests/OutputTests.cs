@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using Example;
 using Xunit;
@@ -131,6 +132,15 @@ namespace Zalvalin.Frame.Tests
             Assert.IsType<VisualItem>(copies.Items[1]);
             Assert.Equal(list[1].VTitle, copies.Items[1].VTitle);
             Assert.Equal(list[1].CustomerId, copies.Items[1].VItemId);
+
+            DataContractSerializer serializer = new DataContractSerializer(typeof(VisualItemList), new[] { typeof(VisualItem) });
+            MemoryStream stream = new MemoryStream();
+            serializer.WriteObject(stream, copies);
+            stream.Position = 0;
+            Assert.Equal(new[] { "Smith", "Jones" }, ((VisualItemList)serializer.ReadObject(stream)).Items.Select(x => x.VTitle));
+
+            list[0].Name = "<b>Smith</b>";
+            Assert.Contains(">&lt;b&gt;Smith&lt;/b&gt;</a>", manager.CustomerFactory.GetEntityLink(list[0]));
         }
     }
 }

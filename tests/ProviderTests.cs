@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Example;
 using Xunit;
@@ -53,7 +54,7 @@ namespace Zalvalin.Frame.Tests
             Assert.True(field.ReadOnly);
             Assert.True(new EntityField { TypeCode = TypeCode.Double }.IsNumeric);
             Assert.False(new EntityField { TypeCode = TypeCode.Byte }.IsNumeric);
-            Assert.Equal(typeof(long), new EntityField { TypeCode = TypeCode.UInt64 }.GetValueType());
+            Assert.Equal(typeof(ulong), new EntityField { TypeCode = TypeCode.UInt64 }.GetValueType());
             Assert.Equal(0L, new EntityField { TypeCode = TypeCode.Int64 }.GetDefaultValue());
         }
 
@@ -72,6 +73,8 @@ namespace Zalvalin.Frame.Tests
             Assert.Null(refused.Fields);
             Assert.Equal(ResultState.Failure, refused.ResultInfo.ResultState);
             Assert.Equal("Name fehlt", refused.ResultInfo.Details);
+            refused.ResultInfo.Verify(false, "Checked", ResultState.Info);
+            Assert.Equal(ResultState.Failure, refused.ResultInfo.ResultState);
         }
 
         [Fact]
@@ -109,6 +112,7 @@ namespace Zalvalin.Frame.Tests
             Assert.NotSame(parent, clone);
             Assert.Equal("Graz", clone.City);
             Assert.Equal(EntityState.New, clone.EntityState);
+            Assert.Single(new HashSet<WebEntity>(new[] { clone, clone }, new WebEntityComparer()));
 
             Customer target = manager.CustomerFactory.CreateEntity();
             target.Name = "Target";

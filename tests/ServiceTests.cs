@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceModel.Web;
@@ -201,6 +203,17 @@ namespace Zalvalin.Frame.Tests
         public void KnownTypesIncludeTheCallersDataContracts()
         {
             Assert.Contains(typeof(Customer), KnownTypeProvider.GetKnownTypes(typeof(ICustomerService).GetMethod("Find")));
+
+            // The Bin folder is read once: without one, and with a native DLL in it
+            FieldInfo preLoaded = typeof(KnownTypeProvider).GetField("preLoaded", BindingFlags.NonPublic | BindingFlags.Static);
+            string bin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bin");
+            preLoaded.SetValue(null, false);
+            Assert.NotEmpty(KnownTypeProvider.GetKnownTypes(null));
+            Directory.CreateDirectory(bin);
+            File.WriteAllBytes(Path.Combine(bin, "native.dll"), new byte[] { 0x7F, 0x45, 0x4C, 0x46 });
+            preLoaded.SetValue(null, false);
+            try { Assert.NotEmpty(KnownTypeProvider.GetKnownTypes(null)); }
+            finally { Directory.Delete(bin, true); }
             Assert.Equal(typeof(Customer), KnownTypeProvider.ResolveType("Customer"));
             Assert.Equal(typeof(FindResult), KnownTypeProvider.ResolveType("FindResult"));
             Assert.Null(KnownTypeProvider.ResolveType("Nothing"));
