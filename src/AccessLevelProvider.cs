@@ -33,6 +33,7 @@ namespace Zalvalin.Frame
 
         public static AccessLevel GetAccessLevel(string operation, Type serviceType, Type accesslevelType = null)
         {
+            lock (Instanz)
             if (Instanz.ContainsKey(operation))
                 return Instanz[operation];
 
@@ -46,7 +47,11 @@ namespace Zalvalin.Frame
                 if (attributes.Length > 0)
                 {
                     accessLevel = (AccessLevel)Zalvalin.Basics.TypeUtil.GetValue(attributes[0], "Level");
-                    Instanz.Add(operation, accessLevel);
+                    lock (Instanz)
+                    {
+                        if (!Instanz.ContainsKey(operation))
+                            Instanz.Add(operation, accessLevel);
+                    }
                 }
             }
 
@@ -56,6 +61,7 @@ namespace Zalvalin.Frame
 
         public static AccessLevel GetAccessLevel(string operation, Type[] serviceTypes, Type accesslevelType = null)
         {
+            lock (Instanz)
             if (Instanz.ContainsKey(operation))
                 return Instanz[operation];
 

@@ -80,8 +80,9 @@ namespace Zalvalin.Frame
       }
       manager.Locale = lc;
 
-      // The shared static manager is created lazily once, but its locale is overwritten on every
-      // request.
+      // EntityManager.Manager is the manager that the ResourceReleaser above registered for this
+      // thread, so the locale stays with this request; the shared manager is created only when
+      // no manager is registered.
       if (EntityManager.Manager == null)
         EntityManager.SetManager((EntityManager)Activator.CreateInstance(EntityManagerType));
 

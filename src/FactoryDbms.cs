@@ -30,6 +30,7 @@ namespace Zalvalin.Frame
         {
             // Double-checked: the unlocked count test skips locking once models exist, and the
             // second check inside the lock stops a second reader from adding them again.
+            // GetDbmsTable reads under the same lock, so it waits until every model is added.
             if (DatabaseModels.Count == 0)
             {
                 lock (DatabaseModels) 
@@ -62,7 +63,8 @@ namespace Zalvalin.Frame
         public static Table GetDbmsTable(string tableName, string schemaName, string databaseId = null)
         {
             ReadModel(databaseId);
-            Table table = DatabaseModels.GetTable(tableName, schemaName, databaseId);
+            Table table;
+            lock (DatabaseModels) table = DatabaseModels.GetTable(tableName, schemaName, databaseId);
             return table;
         }
     }

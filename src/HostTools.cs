@@ -27,7 +27,7 @@ public class HostEntryManager
         ret = GetEntry(ep.Address);
         if (ret != null) return ret;
         ret = new HostEntry(System.Net.Dns.GetHostEntry(ep.Address));
-        HostList.Add(ep.Address, ret);
+        lock (HostList) HostList.Add(ep.Address, ret);
       }
       else
       {
@@ -36,7 +36,7 @@ public class HostEntryManager
         HostEntry entry = GetEntry(ret.HostName);
         if (entry != null) return entry;
         ret.AddressList = System.Net.Dns.GetHostAddresses(ret.HostName);
-        HostList.Add(ret.HostName, ret);
+        lock (HostList) HostList.Add(ret.HostName, ret);
       }
     }
     catch { } // Für Localhost nicht definiert
@@ -49,7 +49,7 @@ public class HostEntryManager
     {
       foreach (System.Net.IPAddress addr in GetMyHostName().AddressList)
       {
-        if (mask.Address.AddressFamily == AddressFamily.InterNetwork && addr.AddressFamily == AddressFamily.InterNetwork && addr.Equals(mask.Address))
+        if (mask.Address.AddressFamily == AddressFamily.InterNetwork && addr.AddressFamily == AddressFamily.InterNetwork && ip.AddressFamily == AddressFamily.InterNetwork && addr.Equals(mask.Address))
         {
           if ((ip.Address & mask.Mask.Address) == (addr.Address & mask.Mask.Address))
           {
@@ -71,23 +71,25 @@ public class HostEntryManager
   {
     if (_maskList == null)
     {
-      _maskList = new List<MaskEntry>();
+      List<MaskEntry> masks = new List<MaskEntry>(); // published only when complete
       foreach (NetworkInterface face in NetworkInterface.GetAllNetworkInterfaces())
       {
         foreach (UnicastIPAddressInformation info in face.GetIPProperties().UnicastAddresses)
         {
           if (info.Address.AddressFamily == AddressFamily.InterNetwork)
           {
-            _maskList.Add(new MaskEntry() { Address = info.Address, Mask = info.IPv4Mask });
+            masks.Add(new MaskEntry() { Address = info.Address, Mask = info.IPv4Mask });
           }
         }
       }
+      _maskList = masks;
     }
     return _maskList;
   }
 
   private static HostEntry GetEntry(string name)
   {
+    lock (HostList)
     if (HostList.ContainsKey(name))
     {
       HostEntry host = HostList[name];

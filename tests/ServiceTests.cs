@@ -194,6 +194,7 @@ namespace Zalvalin.Frame.Tests
             Assert.Same(mine, HostEntryManager.GetHostName());
             Assert.Equal(mine.AddressList.First(x => x.AddressFamily == AddressFamily.InterNetwork).ToString(), mine.NetworkIP);
             Assert.True(new HostEntry { AddressList = mine.AddressList }.IsIntranet);
+            Assert.True(new HostEntry { AddressList = new[] { IPAddress.IPv6Loopback }.Concat(mine.AddressList).ToArray() }.IsIntranet);
             Assert.False(new HostEntry { AddressList = new[] { IPAddress.Parse("203.0.113.9") } }.IsIntranet);
             Assert.Null(new HostEntry().NetworkIP);
             Assert.Contains("Hostname: " + mine.HostName, mine.ToString());
