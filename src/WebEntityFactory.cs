@@ -577,7 +577,7 @@ namespace Zalvalin.Frame
 					string sqlCond = where.Clause;
 					// A clause that starts with SELECT is used as the complete statement, and
 					// this.Query is ignored.
-					if( Basics.Zeichen.StartsWith( sqlCond, "SELECT", Basics.StartsWithMode.Ignore ) )
+					if( Basics.Zeichen.StartsWith( sqlCond, "SELECT", Basics.StartsWithMode.IgnoreCase ) )
 					{	// complete SQL query
 						sql = where.Clause;
 					}
@@ -616,7 +616,7 @@ namespace Zalvalin.Frame
 						}
 					}
 					// third party db
-					if( conn.Vendor != Basics.DatabaseVendor.Mssql) {
+					if( conn.Vendor != Basics.DatabaseVendor.MsSql) {
 						where.Clause = sql;
 						conn.Engine.RenderSql(where);
 						sql = where.Clause;
@@ -977,7 +977,7 @@ namespace Zalvalin.Frame
 			
 			sqlHeader = sqlHeader + "\r\n  ( " + sqlColumns + " ) \r\n  VALUES \r\n  ( " + sqlValues + " ) ";
 			if( !FactoryDbms.BulkMode && IdentityField != null ) 
-			{	if( conn.Vendor == Basics.DatabaseVendor.Mssql ) sqlHeader += "; SELECT SCOPE_IDENTITY()";
+			{	if( conn.Vendor == Basics.DatabaseVendor.MsSql ) sqlHeader += "; SELECT SCOPE_IDENTITY()";
 				if( conn.Vendor == Basics.DatabaseVendor.Oracle )	sqlHeader = sqlHeader + " RETURNING " + IdentityField.Name + " INTO :" + IdentityField.Name;
 			}
 			Basics.SqlCursor cmd = conn.CreateCursor(sqlHeader);

@@ -58,7 +58,7 @@ namespace Zalvalin.Frame.Tests
             Assert.True(Zeichen.IsEntry("edit", "validate, EDIT"));
             Assert.False(Zeichen.IsEntry("edit", null));
             Assert.Equal("AND a AND b", Zeichen.Replace("where a WHERE b", "WHERE", "AND"));
-            Assert.True(Zeichen.StartsWith("select *", "SELECT", StartsWithMode.Ignore));
+            Assert.True(Zeichen.StartsWith("select *", "SELECT", StartsWithMode.IgnoreCase));
             Assert.False(Zeichen.StartsWith(null, "SELECT"));
             Assert.Equal(-1, Zeichen.IndexOf(null, "x"));
             Assert.True(((string)null).Eq(null));

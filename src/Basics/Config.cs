@@ -9,7 +9,6 @@ namespace Zalvalin.Basics
     public enum DatabaseVendor
     {
         MsSql,
-        Mssql = MsSql,
         Oracle,
         Sqlite
     }

@@ -4,12 +4,8 @@ using System.Text.RegularExpressions;
 
 namespace Zalvalin.Basics
 {
-    /// <summary>
-    /// Both names ignore case: the callers use them alike.
-    /// </summary>
     public enum StartsWithMode
     {
-        Ignore,
         IgnoreCase
     }
 
