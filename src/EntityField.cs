@@ -433,9 +433,9 @@ namespace Zalvalin.Frame
     public class ForeignEntityAttribute : Attribute
     {
         public string ForeignEntity;
-        public ForeignEntityAttribute(string groupName)
+        public ForeignEntityAttribute(string foreignEntity)
         {
-            ForeignEntity = groupName;
+            ForeignEntity = foreignEntity;
         }
     }
 
@@ -467,7 +467,7 @@ namespace Zalvalin.Frame
         /// </summary>
         public EntityFieldList GetEntityMembers(string entityName, WebEntity entity, string reason)
         {
-            var ss = new EntityFieldList();
+            var fields = new EntityFieldList();
 
             Type type = ResolveType(Manager, entityName);
             object factory = null;
@@ -511,7 +511,7 @@ namespace Zalvalin.Frame
                 field.EditType = GetEditType(typeCode, member.Name);
                 // The default order is the insertion position. For example, the third kept member
                 // gets 2.
-                field.FieldOrder = ss.Count;
+                field.FieldOrder = fields.Count;
                 if (memberType.IsEnum)
                 {
                     field.MakeCombo(true);
@@ -534,10 +534,9 @@ namespace Zalvalin.Frame
                 if (factory != null)
                 {
                     // DesignEntityField may change the field. A false result drops it.
-                    bool x = (bool)TypeUtil.Invoke(factory, "DesignEntityField", field, entity, reason);
-                    if (!x) continue;
+                    if (!(bool)TypeUtil.Invoke(factory, "DesignEntityField", field, entity, reason)) continue;
                 }
-                ss.Add(field);
+                fields.Add(field);
             }
             if (factory != null)
             {
@@ -545,36 +544,35 @@ namespace Zalvalin.Frame
                 var userFields = (EntityFieldList)TypeUtil.Invoke(factory, "GetUserEntityMembers", entity, reason);
                 foreach (var field in userFields)
                 {
-                    bool x = (bool)TypeUtil.Invoke(factory, "DesignEntityField", field, entity, reason);
-                    if (!x) continue;
+                    if (!(bool)TypeUtil.Invoke(factory, "DesignEntityField", field, entity, reason)) continue;
                     // User fields whose field name or property name is already present are
                     // skipped, so reflected members win.
-                    if (ss.Exists(item => item.FieldName == field.FieldName || item.Name == field.Name)) continue;
+                    if (fields.Exists(item => item.FieldName == field.FieldName || item.Name == field.Name)) continue;
                     // An order of 0 means unset and is replaced by the current count. Such fields
                     // are placed at the end when sorted.
-                    if (field.FieldOrder == 0) field.FieldOrder = ss.Count;
-                    ss.Add(field);
+                    if (field.FieldOrder == 0) field.FieldOrder = fields.Count;
+                    fields.Add(field);
                 }
             }
 
 
             // List.Sort is not stable, so fields with equal FieldOrder may come out in any order.
-            ss.Sort(OrderComparer);
+            fields.Sort(OrderComparer);
 
             // A reason containing the entry "nogroup" clears the groups for every field.
             bool noGroups = Zeichen.IsEntry("nogroup", reason);
             if (noGroups)
             {
-                foreach (var item in ss)
+                foreach (var item in fields)
                 {
                     item.FieldGroup = null;
                     item.GroupTitle = null;
                 }
             }
 
-            Manager.Translate(entityName, ss);
+            Manager.Translate(entityName, fields);
 
-            return ss;
+            return fields;
         }
 
         private EditType GetEditType(TypeCode type, string fieldName)

@@ -191,7 +191,7 @@ namespace Zalvalin.Frame
         public override Find CreateEntity()
         {
             Find entity = new Find();
-            entity.AquireEntityManager += Manager.AquireEntityManager; ;
+            entity.AquireEntityManager += Manager.AquireEntityManager;
             return entity;
         }
 
@@ -228,12 +228,12 @@ namespace Zalvalin.Frame
             foreach (FindPoolEntity entry in find.FindPool.Entities)
             {
                 // Add find conditions
-                FindCondition condition = find.Conditions.Add(entry.EntityName, Manager); ;
+                FindCondition condition = find.Conditions.Add(entry.EntityName, Manager);
                 entry.Title = Manager.Translate(entry.EntityName);
 
                 // Add find fields
                 EditType edittype = EditType.Find;
-                EntityField finfield = new EntityField()
+                EntityField findField = new EntityField()
                 {
                     EditType = edittype,
                     EditTypeName = edittype.ToString(),
@@ -251,17 +251,17 @@ namespace Zalvalin.Frame
                 IWebEntityFactory factory = (IWebEntityFactory)Manager.GetValue(entry.EntityName + "Factory");
                 Table table = factory.DbmsTable;
 
-                finfield.SelectionValues.Add(Manager.Translate("Field..."), "");
-                finfield.SelectionValues.Add(Manager.Translate("ALL"), "ALL");
+                findField.SelectionValues.Add(Manager.Translate("Field..."), "");
+                findField.SelectionValues.Add(Manager.Translate("ALL"), "ALL");
                 foreach (EntityField efield in condition.Fields.OrderBy(x => Manager.Translate(x.Name, entry.EntityName)))
                 {
                     efield.Title = Manager.Translate(efield.Name, entry.EntityName);
                     if (table != null && table.Columns.Exists(x => efield.FieldName.Eq(x.Name)))
                     {
-                        finfield.SelectionValues.Add(efield.Title, efield.Name);
+                        findField.SelectionValues.Add(efield.Title, efield.Name);
                     }
                 }
-                find.Fields.Add(finfield);
+                find.Fields.Add(findField);
 
                 c++;
             }
@@ -294,7 +294,7 @@ namespace Zalvalin.Frame
                 }
 
                 field.FieldOrder = order--;
-                field.FieldGroup = null; // flaoten name space
+                field.FieldGroup = null; // flatten name space
                 field.GroupTitle = null; // use translation title instead
                 field.MetaData = "field";
             }
@@ -330,7 +330,7 @@ namespace Zalvalin.Frame
                 SqlWhereClause where = find.Results[0].Where2;
                 string select = "SELECT DISTINCT{0}";
                 string select1 = string.Format(select, find.Conditions[0].MaxResult > 0 ? " TOP " + find.Conditions[0].MaxResult : ""); // merged select clause
-                string select2 = ""; // Where clause with check for each Entity's Where clause
+                string selectFields = ""; // each entity's name and columns
                 string fromjoin = "";
                 string orderby = "";
                 string fromwhere = "";
@@ -342,9 +342,9 @@ namespace Zalvalin.Frame
                     string pretableid = preresult != null ? preresult.Factory.DbmsTable.TABLE_SCHEMA + "." + preresult.Factory.DbmsTable.Name : null;
 
                     // build select clause;
-                    if (!string.IsNullOrWhiteSpace(select2))
-                        select2 += ", ";
-                    select2 += string.Format("'{0}' AS {0}, {1}.* \r\n", result.EntityName, tableid);
+                    if (!string.IsNullOrWhiteSpace(selectFields))
+                        selectFields += ", ";
+                    selectFields += string.Format("'{0}' AS {0}, {1}.* \r\n", result.EntityName, tableid);
 
                     // build inner join
                     if (fromjoin == "")
@@ -391,7 +391,7 @@ namespace Zalvalin.Frame
                     }
                 }
 
-                where.Clause = select1 + select2 + fromjoin + fromwhere + orderby;
+                where.Clause = select1 + selectFields + fromjoin + fromwhere + orderby;
                 
                 FindResult fr = find.Results[0];
                 List<WebEntity> fl = new List<WebEntity>();

@@ -157,17 +157,17 @@ public class FindResult
         i--;
       }
       int prmNum = 1;
-      for (int i2 = 0; i2 < Condition.Clauses.Count; i2++)
+      for (int n = 0; n < Condition.Clauses.Count; n++)
       {
-        FindClause cl = Condition.Clauses[i2];
+        FindClause cl = Condition.Clauses[n];
         if (Zeichen.Eq("ALL", cl.FieldName)) continue;
         if (string.IsNullOrWhiteSpace(cl.Value)) continue;
 
-        string _Fieldname = cl.FieldName;
+        string fieldName = cl.FieldName;
         EntityField prop = eList.FindProperty(cl.FieldName);
-        if (prop != null) _Fieldname = prop.FieldName;
+        if (prop != null) fieldName = prop.FieldName;
 
-        Column column = table.Columns.Find(x => Zeichen.Eq(x.Name, _Fieldname));
+        Column column = table.Columns.Find(x => Zeichen.Eq(x.Name, fieldName));
         if (column == null) continue;
         string paramName = GetParamName(table.Name, column.Name, ref prmNum);
         if ((ret.Parameters == null || ret.Parameters.Length == 0) && Zeichen.IndexOf(cl.LeftOperand, "WHERE") == -1 && !Zeichen.StartsWith(ret.Clause?.TrimStart(), "WHERE", StartsWithMode.IgnoreCase))
@@ -277,16 +277,15 @@ public class FindResult
           else
           {
             //======= search in foreign tables ======
-            var prop6 = prop;
-            if (prop6 != null && cl.Operator != "==" && prop6.ForeignProperty != null &&
+            if (prop != null && cl.Operator != "==" && prop.ForeignProperty != null &&
                 (DataConnection == null || DataConnection.Number != "navision" && DataConnection.Vendor == DatabaseVendor.MsSql))
             {
-              IWebEntityFactory factory2 = (IWebEntityFactory)TypeUtil.GetValue(find.Manager, prop6.ForeignProperty + "Factory");
-              string _keyName7 = DataEngine.LeftNameBracket + factory2.DbmsTable.Columns[0].Name + DataEngine.RightNameBracket; // Column-Name des Keys
+              IWebEntityFactory foreignFactory = (IWebEntityFactory)TypeUtil.GetValue(find.Manager, prop.ForeignProperty + "Factory");
+              string keyName = DataEngine.LeftNameBracket + foreignFactory.DbmsTable.Columns[0].Name + DataEngine.RightNameBracket; // Column-Name des Keys
               ret.Clause += " " + cl.LeftOperand + " " + GetFieldName(table.Name, column.Name) + string.Format(" IN (SELECT {0} FROM {1} WHERE {2})",
-                  new object[] { _keyName7,
-                      DataEngine.LeftNameBracket + factory2.DbmsTable.Name + DataEngine.RightNameBracket,
-                      GetForeignClause(ret, factory2, cl.Value, ref prmNum)
+                  new object[] { keyName,
+                      DataEngine.LeftNameBracket + foreignFactory.DbmsTable.Name + DataEngine.RightNameBracket,
+                      GetForeignClause(ret, foreignFactory, cl.Value, ref prmNum)
                   }) + cl.RightOperand;
             }
             else if (val != null)
@@ -297,17 +296,17 @@ public class FindResult
             }
             else
             {
-              if (i2 < Condition.Clauses.Count - 1 && !string.IsNullOrEmpty(cl.LeftOperand))
+              if (n < Condition.Clauses.Count - 1 && !string.IsNullOrEmpty(cl.LeftOperand))
               {
-                FindClause ncl = Condition.Clauses[i2 + 1];
+                FindClause ncl = Condition.Clauses[n + 1];
                 ncl.LeftOperand = cl.LeftOperand;
               }
-              if (i2 < Condition.Clauses.Count - 1 && !string.IsNullOrEmpty(cl.RightOperand))
+              if (n < Condition.Clauses.Count - 1 && !string.IsNullOrEmpty(cl.RightOperand))
               {
-                FindClause ncl = Condition.Clauses[i2 + 1];
+                FindClause ncl = Condition.Clauses[n + 1];
                 ncl.RightOperand = cl.RightOperand;
               }
-              if (i2 == Condition.Clauses.Count - 1 && !string.IsNullOrWhiteSpace(ret.Clause))
+              if (n == Condition.Clauses.Count - 1 && !string.IsNullOrWhiteSpace(ret.Clause))
               {
                 ret.Clause += cl.RightOperand;
               }

@@ -30,17 +30,17 @@ namespace Zalvalin.Frame
             QueryResult result = new QueryResult();
             using (DbConnector connector = new DbConnector(TransactionLevel.ReadOnly))
             {
-                using (SqlCursor cusor = connector.CreateCursor(query.SelectCommand))
+                using (SqlCursor cursor = connector.CreateCursor(query.SelectCommand))
                 {
                     if (query.Parameters != null && query.Parameters.Items != null)
                     {
                         foreach (SqlParameter p in query.Parameters.Items)
                         {
-                            cusor.AddWithValue(p.Name, p.Value);
+                            cursor.AddWithValue(p.Name, p.Value);
                         }
                     }
 
-                    SqlRowReader reader = cusor.ExecuteReader();
+                    SqlRowReader reader = cursor.ExecuteReader();
 
                     result.Count = query.MaxResults > 0 ? Math.Min(reader.Count, query.MaxResults) : reader.Count;
                     if (result.Count > 0)

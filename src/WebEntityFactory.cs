@@ -33,8 +33,8 @@ namespace Zalvalin.Frame
 		public event EntitySavedEventHandler EntityRemoved;
 		public event EntityListEventHandler AfterSaveEntities;
 
-		private static char[] blancChars = new char[] {' ', '-', '(', ')'};
-		private static char[] blancChars2 = new char[] {'.', ' ', '-', '(', ')'};
+		private static char[] blankChars = new char[] {' ', '-', '(', ')'};
+		private static char[] blankOrDotChars = new char[] {'.', ' ', '-', '(', ')'};
 
 		private EntityFieldSortedList	_Properties = new EntityFieldSortedList();
 
@@ -713,8 +713,8 @@ namespace Zalvalin.Frame
 			// The search only has to find a match after position 0, because position 0 holds the
 			// prefix character. Spaces, '-', '(' and ')' all become '_', so "Order No" becomes
 			// "@Order_No".
-			if( s.IndexOfAny(blancChars) > 0 )
-			{	foreach( char c in blancChars ) s = s.Replace(c, '_');
+			if( s.IndexOfAny(blankChars) > 0 )
+			{	foreach( char c in blankChars ) s = s.Replace(c, '_');
 			}
 			// annoying 30 char rule by oracle db (still actually in use by serveral db versions)
 			if( conn.Vendor == Basics.DatabaseVendor.Oracle )
@@ -737,7 +737,7 @@ namespace Zalvalin.Frame
 		}
 		private string ToParamName(string name)
 		{	string result = ( name[0] != '@' ? "@" : "") + name;
-			foreach( char c in blancChars2)
+			foreach( char c in blankOrDotChars)
 			{	if( result.Contains(c) ) result = result.Replace(c, '_');
 			}
 			return result;
