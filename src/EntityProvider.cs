@@ -114,8 +114,6 @@ namespace Zalvalin.Frame
 
                 foreach (WebEntity item in list.Items)
                 {
-                    string title = item.VTitle;
-
                     n = 0;
                     foreach (EntityField field in fields)
                     {

@@ -16,7 +16,7 @@ namespace Zalvalin.Frame
 
         public bool Equals(string x, string y)
         {
-            return String.Compare(x, y, StringComparison.CurrentCultureIgnoreCase) == 0; ;
+            return String.Compare(x, y, StringComparison.CurrentCultureIgnoreCase) == 0;
         }
 
         public int GetHashCode(String obj)

@@ -516,7 +516,6 @@ namespace Zalvalin.Frame
 
         public new void Remove(string key)
         {
-            this.TryGetValue(key, out ValuePair t);
             base.Remove(key);
         }
 

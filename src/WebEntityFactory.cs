@@ -104,8 +104,7 @@ namespace Zalvalin.Frame
 
 		public virtual T GetEntity(Basics.DbConnector parentConn, params Object[] args)
 		{
-			T entity = null;
-			entity = GetCachedItem( args );
+			T entity = GetCachedItem( args );
 			if( entity != null ) {
 				return entity;
 			}
@@ -118,13 +117,12 @@ namespace Zalvalin.Frame
 		}
 		WebEntity IWebEntityFactory.GetEntity(Basics.DbConnector parentConn, params Object[] args)
 		{
-			return (WebEntity) GetEntity(parentConn, args);
+			return GetEntity(parentConn, args);
 		}
 
 		public virtual T GetEntityOnly(int dummyNum, params Object[] args)
 		{
-			T entity = null;
-			entity = GetCachedItem( args );
+			T entity = GetCachedItem( args );
 			if( entity != null ){
 				return entity;
 			}
@@ -138,8 +136,7 @@ namespace Zalvalin.Frame
 		}
 		public virtual T GetEntityOnly(Basics.DbConnector parentConn, params Object[] args)
 		{	
-			T entity = null;		
-			entity = GetCachedItem( args );
+			T entity = GetCachedItem( args );
 			if( entity != null ) {
 				return entity;
 			}
@@ -153,7 +150,7 @@ namespace Zalvalin.Frame
 		}
 		WebEntity IWebEntityFactory.GetEntityOnly(Basics.DbConnector parentConn, params Object[] args)
 		{
-			return (WebEntity) GetEntityOnly(parentConn, args);
+			return GetEntityOnly(parentConn, args);
 		}
 		public T GetItemByPairs(Basics.DbConnector parentConn, params object[] pairs)
 		{	TList entities = GetEntities(parentConn, pairs);
@@ -365,10 +362,10 @@ namespace Zalvalin.Frame
 										switch( IdentityField.ColumnTypeExtended )
 										{	
 											case Dbms.ColumnType.Int: 	item[IdentityField.Name] = Convert.ToInt32(value); 
-																		item.VItemId = (long?) Convert.ToInt32(value);
+																		item.VItemId = Convert.ToInt32(value);
 																		break;
 											case Dbms.ColumnType.BigInt:item[IdentityField.Name] = Convert.ToInt64(value);
-																		item.VItemId = (long?) Convert.ToInt64(value);
+																		item.VItemId = Convert.ToInt64(value);
 																		break;
 											default: 					throw new Exception("Unsupported identity type: " + IdentityField.ColumnType.ToString() );
 										}
@@ -448,7 +445,7 @@ namespace Zalvalin.Frame
 		}
 		public virtual WebEntity SaveEntity(Basics.DbConnector conn, WebEntity item)
 		{
-			return (WebEntity) SaveEntity(conn, (T) item);
+			return SaveEntity(conn, (T) item);
 		}
 		public virtual int SaveEntities(Basics.DbConnector conn, TList items)
 		{
@@ -753,7 +750,7 @@ namespace Zalvalin.Frame
 		}
 		IWebEntityList IWebEntityFactory.GetWebEntityList(Basics.SqlWhereClause where)
 		{
-			return (IWebEntityList) GetEntities(where);
+			return GetEntities(where);
 		}
 		public virtual T CreateEntity(Basics.DbConnector conn, Basics.SqlRow row, Basics.SqlRowReader reader)
 		{

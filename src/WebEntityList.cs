@@ -211,8 +211,7 @@ namespace Zalvalin.Frame
     {
       get
       {
-        var retVal = Items.ToArray();
-        return retVal;
+        return Items.ToArray();
       }
     }
 
